@@ -26,8 +26,8 @@ namespace SmartCurrency {
 
 		// folder for my currency preferences
 		private string currencyXmlFile;
-		private const string folderPersonal = @"\My Documents\Personal";
-		private const string folderPrivat = @"\My Documents\Privat";
+		private static readonly string folderPersonal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Personal");
+		private static readonly string folderPrivat = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Privat");
 		private const string currencyStore = @"CurrencyRates.xml";
 
 		// message box headers (titles)
@@ -402,19 +402,19 @@ namespace SmartCurrency {
 				if(ds.Tables[CURRENCY].Rows.Count>0) {
 					int i=0;
 					foreach(DataRow row in ds.Tables[CURRENCY].Rows) {
-						if(Convert.ToInt32(row[RATE])==1) {
+						if(Convert.ToDouble(row[RATE])==1) {
 							// this is the base currency
 							textBoxBase.Text = row[SYMBOL].ToString();
 							comboBoxFrom.SelectedItem = comboBoxFrom.Items[i];
 						}
-						else if(Convert.ToInt32(row[RATE])==0) {
+						else if(Convert.ToDouble(row[RATE])==0) {
 							// an attention is raised since at least one new currency has been added into the list
 							// but the rate was not updated because the web service was not accessed
 							raiseAttention(true);
 						}
 						i = i +1;
 					}
-					comboBoxTo.SelectedItem = comboBoxFrom.Items[0];
+					comboBoxTo.SelectedItem = comboBoxTo.Items[0];
 					this.tabControl1.SelectedIndex = 0; 
 				}
 				else {
@@ -467,12 +467,12 @@ namespace SmartCurrency {
 		private void checkPrivateFolders() {
 			try {
 				if(Directory.Exists(folderPersonal)) 
-					currencyXmlFile = @"\My Documents\Personal\CurrencyRates.xml";
+					currencyXmlFile = Path.Combine(folderPersonal, currencyStore);
 				else if(Directory.Exists(folderPrivat)) 
-					currencyXmlFile = @"\My Documents\Privat\CurrencyRates.xml";
+					currencyXmlFile = Path.Combine(folderPrivat, currencyStore);
 				else {
 					Directory.CreateDirectory(folderPersonal);
-					currencyXmlFile = @"\My Documents\Personal\CurrencyRates.xml";
+					currencyXmlFile = Path.Combine(folderPersonal, currencyStore);
 				}
 			} catch(IOException ioe) {
 				MessageBox.Show(ioe.Message, "Exception", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);

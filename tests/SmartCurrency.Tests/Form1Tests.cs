@@ -223,6 +223,30 @@ namespace SmartCurrency.Tests {
 		}
 
 		[Fact]
+		public void StartRestoresSavedPreferences() {
+			start();
+			add("USD");
+			((CheckBox)get("checkBoxWS")).Checked = true;
+			add("EUR");
+			add("KWD");
+			click("buttonSave");
+			takeMessages();
+			start();
+			Assert.Equal("USD", text("textBoxBase"));
+			Assert.Equal("USD", text("comboBoxFrom"));
+			Assert.Equal(0, ((ComboBox)get("comboBoxTo")).SelectedIndex);
+			Assert.Equal(0.295, rate("KWD"), 10);
+			Assert.NotEqual(updatePreferences, text("label2"));
+			Assert.Equal(0, ((TabControl)get("tabControl1")).SelectedIndex);
+			Assert.Equal("", takeMessages());
+			add("GBP");
+			reply = DialogResult.No;
+			click("buttonSave");
+			start();
+			Assert.Equal(updatePreferences, text("label2"));
+		}
+
+		[Fact]
 		public void ConvertOfflineUsesStoredRates() {
 			start();
 			add("USD");
