@@ -335,6 +335,7 @@ namespace SmartCurrency {
 			// Form1
 			// 
 			this.Controls.Add(this.tabControl1);
+			this.Font = new System.Drawing.Font("Microsoft Sans Serif", 8F, System.Drawing.FontStyle.Regular);
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.Menu = this.mainMenu1;
 			this.Text = "Currency ";
