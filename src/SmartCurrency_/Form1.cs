@@ -222,12 +222,14 @@ namespace SmartCurrency {
 			// 
 			// comboBoxTo
 			// 
+			this.comboBoxTo.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.comboBoxTo.Location = new System.Drawing.Point(12, 72);
 			this.comboBoxTo.Size = new System.Drawing.Size(100, 21);
 			this.comboBoxTo.SelectedValueChanged += new System.EventHandler(this.comboBoxTo_SelectedValueChanged);
 			// 
 			// comboBoxFrom
 			// 
+			this.comboBoxFrom.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.comboBoxFrom.Location = new System.Drawing.Point(12, 24);
 			this.comboBoxFrom.Size = new System.Drawing.Size(100, 21);
 			this.comboBoxFrom.SelectedValueChanged += new System.EventHandler(this.comboBoxTo_SelectedValueChanged);
@@ -317,6 +319,7 @@ namespace SmartCurrency {
 			// 
 			// comboBoxCurr
 			// 
+			this.comboBoxCurr.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.comboBoxCurr.Location = new System.Drawing.Point(8, 20);
 			this.comboBoxCurr.Size = new System.Drawing.Size(96, 21);
 			this.comboBoxCurr.GotFocus += new System.EventHandler(this.comboBoxCurr_GotFocus);
@@ -365,7 +368,14 @@ namespace SmartCurrency {
 						newCurrency[RATE] = 1;
 					}
 					else {
-						newCurrency[RATE] = service.ConversionRate(getCurrency(textBoxBase.Text), getCurrency(comboBoxCurr.SelectedItem.ToString()));
+						try {
+							newCurrency[RATE] = service.ConversionRate(getCurrency(textBoxBase.Text), getCurrency(comboBoxCurr.SelectedItem.ToString()));
+						}
+						catch(WebException) {
+							MessageBox.Show(messageCheckNetwork, unavailableWS, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+							raiseAttention(true);
+							newCurrency[RATE] = 0;
+						}
 					}
 				}
 				else {

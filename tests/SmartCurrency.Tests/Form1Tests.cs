@@ -159,6 +159,10 @@ namespace SmartCurrency.Tests {
 			takeMessages();
 			add("EUR");
 			Assert.Equal("Attention please: The currency you selected, already exists in your preferences", takeMessages());
+			((ComboBox)get("comboBoxCurr")).SelectedItem = "GBP";
+			clickWithoutServer("buttonAdd");
+			Assert.Equal(checkNetwork, takeMessages());
+			Assert.Equal(0.0, rate("GBP"));
 		}
 
 		[Fact]
